@@ -336,7 +336,7 @@ internal sealed class MasterEditor : UserControl {
       status.Text = error.Message;
     }
   }
-  private void AddSection(string title, int y) => AddLabel(title, 24, y, 600).ForeColor = accent;
+  private void AddSection(string title, int y) => AddLabel(title, 24, y, 240).ForeColor = accent;
   /// <summary>
   /// Adds a name label, a help marker, a slider with `steps` positions and a value label, all
   /// stored under the parameter index `index`. Slider position divided by steps gives the

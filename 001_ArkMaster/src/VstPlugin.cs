@@ -126,6 +126,20 @@ internal sealed partial class VstPlugin {
   }
   private static IntPtr Pointer(Delegate callback){return Marshal.GetFunctionPointerForDelegate(callback);}
   /// <summary>
+  /// Host callback opcodes the plug-in sends; in VST 2 the version query is 1.
+  /// </summary>
+  internal enum Host{Version=1}
+  /// <summary>
+  /// Rebuilds, for the current rate, what Process and the editor read, publishing each swapped
+  /// reference with Volatile, and reports the engine's look-ahead to the host as the record's Delay.
+  /// </summary>
+  private unsafe void Prepare(){
+    MasterEngine next=new MasterEngine(rate);captureMeter=new MasterMeter(rate);
+    Volatile.Write(ref meter,new MasterMeter(rate));Volatile.Write(ref comparisonTone,new TonalProfile(rate));
+    for(int i=0;i<stems.Length;i++)Volatile.Write(ref stems[i],new StemChannel(rate));
+    Volatile.Write(ref engine,next);((Layout*)Effect)->Delay=next.Latency;
+  }
+  /// <summary>
   /// The unsigned cast rejects negative and oversized indices in a single test, and such reads
   /// return 0.
   /// </summary>
