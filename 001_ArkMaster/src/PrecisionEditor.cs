@@ -43,7 +43,7 @@ internal static class PrecisionEditor
             window.FormBorderStyle=FormBorderStyle.FixedDialog;
             window.MinimizeBox=window.MaximizeBox=false;
             window.ShowInTaskbar=false;
-            window.ClientSize=new Size(620,30+rows.Length*(meters?96:72));
+            window.ClientSize=new Size(660,30+rows.Length*(meters?96:72));
             window.BackColor=Color.FromArgb(22,25,30);window.ForeColor=Color.FromArgb(237,237,232);window.Font=new Font("Segoe UI",10f);
             for(int r=0;r<rows.Length;r++)
             {
@@ -52,11 +52,11 @@ internal static class PrecisionEditor
                 for(int column=0;column<indices[r].Length;column++)
                 {
                     int index=indices[r][column];
-                    int x=130+column*160;
-                    AddLabel(window,captions[r][column],x,row,150);
+                    int x=130+column*170;
+                    AddLabel(window,captions[r][column],x,row,160);
                     // The 0..240 slider maps to the normalized parameter; 120 sends 0.5.
-                    TrackBar slider=new TrackBar{Maximum=240,TickStyle=TickStyle.None,AutoSize=false,Value=(int)Math.Round(plugin.Get(index)*240),Location=new Point(x,row+24),Size=new Size(90,27),AccessibleName=rows[r]+" · "+captions[r][column]};
-                    Label value=AddLabel(window,"",x+92,row+26,66);
+                    TrackBar slider=new TrackBar{Maximum=240,TickStyle=TickStyle.None,AutoSize=false,Value=(int)Math.Round(plugin.Get(index)*240),Location=new Point(x,row+24),Size=new Size(86,27),AccessibleName=rows[r]+" · "+captions[r][column]};
+                    Label value=AddLabel(window,"",x+88,row+26,80);
                     // Bass mono at its lowest reads Desligado, as the panel shows Off.
                     Action update=delegate{string display=MasterEngine.Display(index,plugin.Get(index));value.Text=display=="Off"?"Desligado":display+" "+MasterEngine.Unit(index);};update();
                     slider.ValueChanged+=delegate{plugin.Edit(index,slider.Value/240f);update();};
@@ -66,7 +66,7 @@ internal static class PrecisionEditor
                 }
                 if(!meters||r==0)continue;
                 int band=r-1;
-                Label meter=AddLabel(window,"",130,row+56,470);meter.ForeColor=Color.FromArgb(230,183,108);
+                Label meter=AddLabel(window,"",130,row+56,500);meter.ForeColor=Color.FromArgb(230,183,108);
                 refresh.Tick+=delegate
                 {
                     float level=plugin.BandLevel(band);

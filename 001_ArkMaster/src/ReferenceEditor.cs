@@ -44,7 +44,8 @@ internal sealed class ReferenceEditor : Form {
       if (dialog.ShowDialog(this) == DialogResult.OK) await Analyze(dialog.FileName);
     };
     Controls.Add(open);
-    status = AddLabel("Escolha um WAV de referência ou a master exportada.", 172, 22, 448);
+    status = AddLabel("Escolha um WAV de referência ou a master exportada.", 172, 14, 448);
+    status.Height = 44;
     figures = AddLabel("", 20, 62, 600);
     figures.Height = 196;
     master = AddLabel("", 20, 266, 600);
