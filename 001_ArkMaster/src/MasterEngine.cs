@@ -166,7 +166,7 @@ internal static class StemEditor
         // The -160 floor set by Publish shows as a dash.
         return db<=-160?"—":db.ToString("0.0");
     }
-    private static Label AddLabel(Form window,string text,int x,int y,int width)
+    internal static Label AddLabel(Form window,string text,int x,int y,int width)
     {
         Label label=new Label{Text=text,Location=new System.Drawing.Point(x,y),Size=new System.Drawing.Size(width,24)};
         window.Controls.Add(label);return label;

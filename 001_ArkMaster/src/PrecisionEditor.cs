@@ -48,15 +48,15 @@ internal static class PrecisionEditor
             for(int r=0;r<rows.Length;r++)
             {
                 int row=18+r*(meters?96:72);
-                AddLabel(window,rows[r],20,row+26,110);
+                StemEditor.AddLabel(window,rows[r],20,row+26,110);
                 for(int column=0;column<indices[r].Length;column++)
                 {
                     int index=indices[r][column];
                     int x=130+column*170;
-                    AddLabel(window,captions[r][column],x,row,160);
+                    StemEditor.AddLabel(window,captions[r][column],x,row,160);
                     // The 0..240 slider maps to the normalized parameter; 120 sends 0.5.
                     TrackBar slider=new TrackBar{Maximum=240,TickStyle=TickStyle.None,AutoSize=false,Value=(int)Math.Round(plugin.Get(index)*240),Location=new Point(x,row+24),Size=new Size(86,27),AccessibleName=rows[r]+" · "+captions[r][column]};
-                    Label value=AddLabel(window,"",x+88,row+26,80);
+                    Label value=StemEditor.AddLabel(window,"",x+88,row+26,80);
                     // Bass mono at its lowest reads Desligado, as the panel shows Off.
                     Action update=delegate{string display=MasterEngine.Display(index,plugin.Get(index));value.Text=display=="Off"?"Desligado":display+" "+MasterEngine.Unit(index);};update();
                     slider.ValueChanged+=delegate{plugin.Edit(index,slider.Value/240f);update();};
@@ -66,7 +66,7 @@ internal static class PrecisionEditor
                 }
                 if(!meters||r==0)continue;
                 int band=r-1;
-                Label meter=AddLabel(window,"",130,row+56,500);meter.ForeColor=Color.FromArgb(230,183,108);
+                Label meter=StemEditor.AddLabel(window,"",130,row+56,500);meter.ForeColor=Color.FromArgb(230,183,108);
                 refresh.Tick+=delegate
                 {
                     float level=plugin.BandLevel(band);
@@ -76,11 +76,6 @@ internal static class PrecisionEditor
             refresh.Start();
             window.ShowDialog(owner);
         }
-    }
-    private static Label AddLabel(Form window,string text,int x,int y,int width)
-    {
-        Label label=new Label{Text=text,Location=new Point(x,y),Size=new Size(width,24)};
-        window.Controls.Add(label);return label;
     }
 }
 }

@@ -44,14 +44,14 @@ internal sealed class ReferenceEditor : Form {
       if (dialog.ShowDialog(this) == DialogResult.OK) await Analyze(dialog.FileName);
     };
     Controls.Add(open);
-    status = AddLabel("Escolha um WAV de referência ou a master exportada.", 172, 14, 448);
+    status = StemEditor.AddLabel(this, "Escolha um WAV de referência ou a master exportada.", 172, 14, 448);
     status.Height = 44;
-    figures = AddLabel("", 20, 62, 600);
+    figures = StemEditor.AddLabel(this, "", 20, 62, 600);
     figures.Height = 196;
-    master = AddLabel("", 20, 266, 600);
+    master = StemEditor.AddLabel(this, "", 20, 266, 600);
     master.ForeColor = accent;
-    AddLabel("■ Referência", 20, 296, 120).ForeColor = muted;
-    AddLabel("■ Master", 140, 296, 120).ForeColor = accent;
+    StemEditor.AddLabel(this, "■ Referência", 20, 296, 120).ForeColor = muted;
+    StemEditor.AddLabel(this, "■ Master", 140, 296, 120).ForeColor = accent;
     chart = new Panel { Location = new Point(20, 322), Size = new Size(600, 200), BackColor = Color.FromArgb(30, 34, 40) };
     chart.Paint += (_, e) => DrawChart(e.Graphics);
     Controls.Add(chart);
@@ -79,11 +79,7 @@ internal sealed class ReferenceEditor : Form {
       chart.Invalidate();
     } catch (OperationCanceledException) {
       return;
-    } catch (InvalidDataException error) {
-      status.Text = error.Message;
-    } catch (IOException error) {
-      status.Text = error.Message;
-    } catch (UnauthorizedAccessException error) {
+    } catch (Exception error) when (error is InvalidDataException or IOException or UnauthorizedAccessException) {
       status.Text = error.Message;
     }
     open.Enabled = true;
@@ -127,11 +123,6 @@ internal sealed class ReferenceEditor : Form {
     int height = (int)((Math.Max(-40, Math.Min(0, db)) + 40) / 40 * (bottom - 24));
     graphics.FillRectangle(brush, x, bottom - height, 48, height);
     graphics.DrawString(db.ToString("0.0"), Font, brush, x, bottom - height - 20);
-  }
-  private Label AddLabel(string text, int x, int y, int width) {
-    Label label = new Label { Text = text, Location = new Point(x, y), Size = new Size(width, 24) };
-    Controls.Add(label);
-    return label;
   }
   protected override void OnFormClosed(FormClosedEventArgs e) {
     closing.Cancel();
