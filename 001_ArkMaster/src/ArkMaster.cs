@@ -206,12 +206,12 @@ namespace ArkMaster {
 		}
 
 		/// <summary>
-		/// Moves current a fixed fraction toward target each frame, and snaps to it within 1e-6 so
-		/// ramps end exactly.
+		/// Moves current a fixed fraction toward target each frame, and snaps to it within 1e-6, or
+		/// once the step is too small to change a float, so ramps end exactly.
 		/// </summary>
 		private void Smooth(ref float current,float target){
-			current+=(float)((target-current)*smoothing);
-			if(Math.Abs(current-target)<1e-6f)current=target;
+			float next=current+(float)((target-current)*smoothing);
+			current=next==current||Math.Abs(next-target)<1e-6f?target:next;
 		}
 
 		// One-pole shelving sections. Subtracting a sub-bass low-pass

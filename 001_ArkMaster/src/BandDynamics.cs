@@ -118,8 +118,10 @@ namespace ArkMaster
         private static float Glide(float current, float target, double step)
         {
             // Moves a fraction step of the remaining distance and snaps to the target within
-            // 0.000001, so exact tests such as width != 1f in Active can become false.
-            return Math.Abs(target - current) < 0.000001f ? target : current + (float)((target - current) * step);
+            // 0.000001, or once the step is too small to change a float, so exact tests such as
+            // width != 1f in Active can become false.
+            float next = current + (float)((target - current) * step);
+            return Math.Abs(target - current) < 0.000001f || next == current ? target : next;
         }
 
         private sealed class Band
