@@ -97,6 +97,8 @@ namespace ArkMaster.Tests
             using Form window = new Form();
             MasterEditor editor = OpenEditor(plugin, window);
             Label status = Field<Label>(editor, "status");
+            // No label lies over a button.
+            Assert.DoesNotContain(editor.Controls.OfType<Button>(), button => editor.Controls.OfType<Label>().Any(label => label.Bounds.IntersectsWith(button.Bounds)));
             Find<ComboBox>(editor, box => box.AccessibleName == "Preset de estilo").SelectedIndex = 1;
             Click(editor, "Carregar preset");
             Assert.Equal((0.5f, 1f, 13f / 18), (plugin.Get(0), plugin.Get(11), plugin.Get(27)));
