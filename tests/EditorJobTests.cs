@@ -189,8 +189,8 @@ namespace ArkMaster.Tests
             using Form window = new Form();
             MasterEditor editor = OpenEditor(plugin, window);
             string wave = Path.GetTempFileName(), bad = Path.GetTempFileName();
-            float[] sine = Inputs(44100, 0.5f, 0)[0];
-            Wave.Write(wave, 44100, sine, sine, 0, sine.Length);
+            float[] sine = Inputs(479760, 0.5f, 0)[0]; // 59.97 s at 8000 Hz
+            Wave.Write(wave, 8000, sine, sine, 0, sine.Length);
             File.WriteAllText(bad, "não é áudio");
             Modal(() => Click(editor, "Referência e WAV final"), dialog =>
             {
@@ -198,7 +198,8 @@ namespace ArkMaster.Tests
                 Task analysis = reference.Analyze(wave);
                 Pump(() => analysis.IsCompleted);
                 string figures = Field<Label>(reference, "figures").Text;
-                Assert.Contains("44100 Hz · estéreo · 32 bits float", figures);
+                Assert.Contains("8000 Hz · estéreo · 32 bits float", figures);
+                Assert.Contains("Duração   1:00.0", figures);
                 Assert.Contains("Pico de amostra   -6.0 dBFS", figures);
                 analysis = reference.Analyze(bad);
                 Pump(() => analysis.IsCompleted);

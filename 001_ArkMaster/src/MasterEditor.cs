@@ -270,8 +270,8 @@ internal sealed class MasterEditor : UserControl {
       observingMagic = false;
       status.Text = plugin.UndoMagic();
     });
-    // Flips parameter 5 with the same 0.5 threshold as Toggle. RefreshControls renames the button
-    // to the state the next click will switch to.
+    // Flips parameter 5 with the same 0.5 threshold as Toggle. RefreshControls names the button
+    // after the current state, as it does the other toggle buttons.
     compare = AddButton("Processada", 576, 129, 593, () => plugin.Edit(5, plugin.Get(5) >= 0.5F ? 0 : 1));
     AddReset(compare, () => plugin.Edit(5, MasterEngine.Defaults[5]));
     AddHelp(

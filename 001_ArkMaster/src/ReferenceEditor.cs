@@ -90,7 +90,7 @@ internal sealed class ReferenceEditor : Form {
     $"Pico de amostra   {Reading(wave.SamplePeak)} dBFS",
     $"PLR   {Reading(wave.TruePeak - wave.Integrated)} dB",
     $"Faixa de loudness (LRA)   {Reading(wave.DynamicRange)} LU",
-    $"Duração   {(int)wave.Seconds / 60}:{wave.Seconds % 60:00.0}",
+    $"Duração   {(int)Math.Round(wave.Seconds, 1) / 60}:{Math.Round(wave.Seconds, 1) % 60:00.0}",
     $"Formato   {wave.Rate} Hz · {(wave.Channels == 1 ? "mono" : "estéreo")} · {wave.Bits} bits {(wave.FormatCode == 3 ? "float" : "PCM")}",
     $"Quadros em fundo de escala   {wave.FullScaleFrames}",
     $"Média por canal (DC)   E {wave.MeanLeft:0.000000}   D {wave.MeanRight:0.000000}");

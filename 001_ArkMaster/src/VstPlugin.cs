@@ -132,9 +132,10 @@ internal sealed partial class VstPlugin {
   /// <summary>
   /// Rebuilds, for the current rate, what Process and the editor read, publishing each swapped
   /// reference with Volatile, and reports the engine's look-ahead to the host as the record's Delay.
+  /// A running capture starts its frame count again with its new meter.
   /// </summary>
   private unsafe void Prepare(){
-    MasterEngine next=new MasterEngine(rate);captureMeter=new MasterMeter(rate);
+    MasterEngine next=new MasterEngine(rate);captureMeter=new MasterMeter(rate);frames=0;Volatile.Write(ref capturedFrames,0);
     Volatile.Write(ref meter,new MasterMeter(rate));Volatile.Write(ref comparisonTone,new TonalProfile(rate));
     for(int i=0;i<stems.Length;i++)Volatile.Write(ref stems[i],new StemChannel(rate));
     Volatile.Write(ref engine,next);((Layout*)Effect)->Delay=next.Latency;
@@ -225,7 +226,7 @@ internal sealed partial class VstPlugin {
     // cannot reuse an old count.
     if(request!=0){captureActive=request>0?1:0;frames=0;if(captureActive!=0)captureMeter.Reset();Volatile.Write(ref capturedFrames,0);}
     for(int i=0;i<targets.Length;i++)targets[i]=Get(i);
-    // Parameter 12 takes effect only when the host callback with opcode 23 returns 4.
+    // An offline render (the host answers 4 to opcode 23) turns parameter 12's matched compare off.
     bool linked=targets[12]>=.5f&&((long)host.Invoke(Effect,23,0,IntPtr.Zero,IntPtr.Zero,0)==4);
     engine.Configure(targets,bypass,linked,MonitorBands);
     bool stemsActive=targets[10]>=.5f;

@@ -81,6 +81,15 @@ namespace ArkMaster.Tests
             Assert.Equal(.5f, host.Get(0));
         }
 
+        [Fact]
+        public void MagiaCountsOnlyWhatItsMeterHeardSinceAResume()
+        {
+            var plugin = Capture(out var host, .5, 2.9);
+            host.Dispatch(12, 0, (IntPtr)1);
+            Run(host, Sine(.01, 1000, 8000, 4800));
+            Assert.StartsWith("Reproduza pelo menos 3 s", plugin.ApplyMagic());
+        }
+
         [Theory]
         [InlineData(.01, .75f)]    // -40 LUFS asks +26 dB: capped at +6
         [InlineData(.5, .16667f)]  // -6 LUFS, -6 dBTP: target -14 asks -8 dB, under the peak room of 7
