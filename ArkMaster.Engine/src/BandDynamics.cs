@@ -40,8 +40,8 @@ namespace ArkMaster
 
         internal void Configure(float[] settings, bool monitor = false)
         {
-            float lowCrossover = MasterEngine.Value(44, settings[44]);
-            float highCrossover = MasterEngine.Value(45, settings[45]);
+            float lowCrossover = MasterEngine.Value(MasterEngine.LowCrossover, settings[MasterEngine.LowCrossover]);
+            float highCrossover = MasterEngine.Value(MasterEngine.HighCrossover, settings[MasterEngine.HighCrossover]);
             if (lowCrossover != previousLow)
             {
                 previousLow = lowCrossover;
@@ -66,7 +66,7 @@ namespace ArkMaster
             {
                 // Each band owns three settings starting at 46: amount, threshold through
                 // MasterEngine.Value, and width as the raw setting doubled, so 0.5 gives width 1.
-                int index = 46 + i * 3;
+                int index = MasterEngine.BandStart + i * 3;
                 bands[i].Configure(settings[index], MasterEngine.Value(index + 1, settings[index + 1]), settings[index + 2] * 2f);
                 active |= bands[i].Active;
             }

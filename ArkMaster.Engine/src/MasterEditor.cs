@@ -158,8 +158,8 @@ internal sealed class MasterEditor : UserControl {
       "Roteie Voz, Bateria, Baixo e Instrumentos pelo Wrapper.\nCada entrada tem ganho, tom e compressão próprios.\nRemova o envio direto ao Master para evitar somar duas vezes.",
       710,
       207);
-    AddParameter(plugin, 25, "De-esser", 392, 235, 100, "Reduz dinamicamente a banda escolhida quando ela domina o sinal.\nComece entre 10% e 25%. Escute os esses e os pratos. Recue se\no conjunto perder brilho ou se as consoantes ficarem apagadas.");
-    AddParameter(plugin, 26, "Frequência S", 576, 235, 60, "Escolhe o centro do de-esser de 4 a 10 kHz. Teste 5–7 kHz\npara esses marcados e suba aos poucos se o brilho de pratos\nfor o problema. Compare o trecho que incomoda em volume igual.");
+    AddParameter(plugin, MasterEngine.DeEss, "De-esser", 392, 235, 100, "Reduz dinamicamente a banda escolhida quando ela domina o sinal.\nComece entre 10% e 25%. Escute os esses e os pratos. Recue se\no conjunto perder brilho ou se as consoantes ficarem apagadas.");
+    AddParameter(plugin, MasterEngine.DeEssFrequency, "Frequência S", 576, 235, 60, "Escolhe o centro do de-esser de 4 a 10 kHz. Teste 5–7 kHz\npara esses marcados e suba aos poucos se o brilho de pratos\nfor o problema. Compare o trecho que incomoda em volume igual.");
     AddSection("Nível e acabamento", 319);
     AddParameter(plugin, 0, "Drive", 24, 345, 240, ControlHelp[0]);
     AddParameter(plugin, 4, "Teto", 208, 345, 50, ControlHelp[4]);
@@ -223,12 +223,12 @@ internal sealed class MasterEditor : UserControl {
     // (LUFS + 24) / 18. For example, −14 LUFS is stored as 10/18 ≈ 0.556. The value shown on
     // screen is read back through MasterEngine.Value.
     target = new NumericUpDown { Minimum = -24, Maximum = -6, DecimalPlaces = 1, Increment = 0.5M, Location = new Point(138, 555), Width = 69, AccessibleName = "Meta da Magia em LUFS" };
-    target.Value = (decimal)MasterEngine.Value(27, plugin.Get(27));
+    target.Value = (decimal)MasterEngine.Value(MasterEngine.LoudnessTarget, plugin.Get(MasterEngine.LoudnessTarget));
     // Edits are sent only when the user changes the value. Programmatic updates during
     // RefreshControls are skipped by the updating check.
-    target.ValueChanged += (_, _) => { if (!updating) plugin.Edit(27, ((float)target.Value + 24) / 18); };
+    target.ValueChanged += (_, _) => { if (!updating) plugin.Edit(MasterEngine.LoudnessTarget, ((float)target.Value + 24) / 18); };
     Controls.Add(target);
-    AddReset(target, () => plugin.Edit(27, MasterEngine.Defaults[27]));
+    AddReset(target, () => plugin.Edit(MasterEngine.LoudnessTarget, MasterEngine.Defaults[MasterEngine.LoudnessTarget]));
     AddLabel("LUFS", 211, 558, 47);
     AddHelp(
       "Meta de loudness",
@@ -433,7 +433,7 @@ internal sealed class MasterEditor : UserControl {
       }
     // The target is not overwritten while it has focus, so the timer cannot replace a value the
     // user is still typing.
-    if (!target.ContainsFocus) target.Value = (decimal)MasterEngine.Value(27, plugin.Get(27));
+    if (!target.ContainsFocus) target.Value = (decimal)MasterEngine.Value(MasterEngine.LoudnessTarget, plugin.Get(MasterEngine.LoudnessTarget));
     updating = false;
     compare.Text = plugin.Get(5) >= 0.5F ? "Original" : "Processada";
     peakGuard.Text = plugin.Get(11) >= 0.5F ? "True peak ligado" : "True peak";

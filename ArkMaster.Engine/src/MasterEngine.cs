@@ -120,14 +120,14 @@ namespace ArkMaster {
 				case 3:return normalized*100;
 				case 4:return normalized*5-5;
 				case 8:return normalized*200;
-				case 25:return normalized*100;
+				case DeEss:return normalized*100;
 				case DeEssFrequency:return 4000+normalized*6000;
 				case LoudnessTarget:return(float)Math.Round(-24+normalized*18,1);
-				case 28:return 40*(float)Math.Pow(40,normalized);
-				case 31:return 220*(float)Math.Pow(81.81818181818181,normalized);
+				case Eq1:return 40*(float)Math.Pow(40,normalized);
+				case Eq2:return 220*(float)Math.Pow(81.81818181818181,normalized);
 				case 29:case 32:return normalized*12-6;
 				case 30:case 33:return .35f+3.2f*normalized;
-				case 34:return -48+normalized*48;
+				case Threshold:return -48+normalized*48;
 				// The compressor uses a gentle 3-75 ms attack window.
 				case CompAttack:return 3+normalized*72;
 				case CompRelease:case LimiterRelease:return 30+normalized*420;
@@ -195,8 +195,8 @@ namespace ArkMaster {
 		/// below.
 		/// </summary>
 		internal static string Unit(int i){
-			if(i==3||i==8||i==25||i==DeEss||i==37||(i>=StemStart&&i<DeEss&&(i-StemStart)%3==2))return"%";
-			if(i==5||i==6||i>=9&&i<13)return"";if(i==DeEssFrequency)return"kHz";if(i==LoudnessTarget)return"LUFS";
+			if(i==3||i==8||i==DeEss||i==Parallel||(i>=StemStart&&i<DeEss&&(i-StemStart)%3==2))return"%";
+			if(i==5||i==6||i>=9&&i<StemStart)return"";if(i==DeEssFrequency)return"kHz";if(i==LoudnessTarget)return"LUFS";
 			if(i==BassMono||i==Eq1||i==Eq2||i==LowCrossover||i==HighCrossover)return"Hz";
 			if(i>=BandStart)return(i-BandStart)%3==1?"dB":"%";
 			if(i==30||i==33)return"";

@@ -39,11 +39,11 @@ namespace ArkMaster
             plugin.Edit(7, (mid + 3f) / 6f);
             plugin.Edit(8, width / 200f);
             plugin.Edit(11, 1f);
-            plugin.Edit(25, deEss / 100f);
+            plugin.Edit(MasterEngine.DeEss, deEss / 100f);
             // Example: 7200 gives 3200 / 6000 ≈ 0.533.
-            plugin.Edit(26, (frequency - 4000f) / 6000f);
+            plugin.Edit(MasterEngine.DeEssFrequency, (frequency - 4000f) / 6000f);
             // Example: a target of -11 gives 13 / 18 ≈ 0.722.
-            plugin.Edit(27, (target + 24f) / 18f);
+            plugin.Edit(MasterEngine.LoudnessTarget, (target + 24f) / 18f);
             plugin.InvalidateMagic();
         }
 

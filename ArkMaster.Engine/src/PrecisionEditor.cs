@@ -15,16 +15,16 @@ internal static class PrecisionEditor
     internal static void Show(IWin32Window owner,VstPlugin plugin,bool equalizer)
     {
         if(equalizer)Open(owner,plugin,"EQ paramétrico",new[]{"Banda 1","Banda 2"},
-            new[]{new[]{"Frequência","Ganho","Q"},new[]{"Frequência","Ganho","Q"}},new[]{new[]{28,29,30},new[]{31,32,33}},false);
+            new[]{new[]{"Frequência","Ganho","Q"},new[]{"Frequência","Ganho","Q"}},new[]{new[]{MasterEngine.Eq1,MasterEngine.Eq1+1,MasterEngine.Eq1+2},new[]{MasterEngine.Eq2,MasterEngine.Eq2+1,MasterEngine.Eq2+2}},false);
         else Open(owner,plugin,"Ajustes finos",new[]{"Compressor","Acabamento"},
-            new[]{new[]{"Limiar","Ataque","Recuperação"},new[]{"Paralela","Grave mono","Rec. limitador"}},new[]{new[]{34,35,36},new[]{37,38,39}},false);
+            new[]{new[]{"Limiar","Ataque","Recuperação"},new[]{"Paralela","Grave mono","Rec. limitador"}},new[]{new[]{MasterEngine.Threshold,MasterEngine.CompAttack,MasterEngine.CompRelease},new[]{MasterEngine.Parallel,MasterEngine.BassMono,MasterEngine.LimiterRelease}},false);
     }
     internal static void ShowBands(IWin32Window owner,VstPlugin plugin)
     {
         string[] band=new[]{"Compressão","Limiar","Largura"};
-        int[][] indices=new int[4][];indices[0]=new[]{44,45};
+        int[][] indices=new int[4][];indices[0]=new[]{MasterEngine.LowCrossover,MasterEngine.HighCrossover};
         // Band b owns compression, threshold and width at 46+3b to 48+3b.
-        for(int b=0;b<3;b++)indices[b+1]=new[]{46+b*3,47+b*3,48+b*3};
+        for(int b=0;b<3;b++)indices[b+1]=new[]{MasterEngine.BandStart+b*3,MasterEngine.BandStart+1+b*3,MasterEngine.BandStart+2+b*3};
         // Monitoring keeps the band meters running while every band is neutral; it stops when the
         // dialog closes, however it closes.
         plugin.MonitorBands=true;

@@ -44,7 +44,7 @@ internal sealed class StemChannel
         goalCompression=parameters[index+2];
         // Balance parameters start at 40, one per stem, mapped from 0..1 to -1..1; (index-13)/3
         // recovers the stem, so index must be 13+stem·3.
-        goalBalance=parameters[40+(index-13)/3]*2-1;
+        goalBalance=parameters[MasterEngine.StemBalance+(index-MasterEngine.StemStart)/3]*2-1;
         // Publish then reports only samples added since this call.
         blockBefore=blockAfter=blockReduction=0;
     }
@@ -140,7 +140,7 @@ internal static class StemEditor
                 {
                     // Matches Configure: gain, tone and compression at 13+stem·3+column, balance
                     // at 40+stem.
-                    int index=column==3?40+stem:13+stem*3+column;
+                    int index=column==3?MasterEngine.StemBalance+stem:MasterEngine.StemStart+stem*3+column;
                     int x=130+column*149;
                     // The 0..240 slider maps to the normalized parameter; 120 sends 0.5.
                     TrackBar slider=new TrackBar{Maximum=240,TickStyle=TickStyle.None,AutoSize=false,Value=(int)Math.Round(plugin.Get(index)*240),Location=new System.Drawing.Point(x,row),Size=new System.Drawing.Size(76,27),AccessibleName=VstPlugin.StemNames[stem]+" · "+columns[column]};

@@ -122,7 +122,7 @@ internal sealed partial class VstPlugin {
       Parameters=parameters.Length,Inputs=2+StemNames.Length*2,Outputs=2,
       Flags=1|16|32,Instance=GCHandle.ToIntPtr(lifetime),Id=0x41524D53,Version=Version,IoRatio=1f};
     // Writes the editor bounds as 16-bit values at offsets 0, 2, 4 and 6: zero, zero, 690 and 760.
-    Marshal.WriteInt16(rect,0,0);Marshal.WriteInt16(rect,2,0);Marshal.WriteInt16(rect,4,690);Marshal.WriteInt16(rect,6,760);Prepare();
+    Marshal.WriteInt16(rect,0,0);Marshal.WriteInt16(rect,2,0);Marshal.WriteInt16(rect,4,MasterEditor.ViewHeight);Marshal.WriteInt16(rect,6,MasterEditor.ViewWidth);Prepare();
   }
   private static IntPtr Pointer(Delegate callback){return Marshal.GetFunctionPointerForDelegate(callback);}
   /// <summary>
@@ -166,12 +166,12 @@ internal sealed partial class VstPlugin {
     if(frames<rate*3||float.IsInfinity(loudness)||loudness<-55)return "Reproduza pelo menos 3 s de música audível antes de aplicar.";
     // Stops capture so the measurement behind the gain no longer changes.
     Interlocked.Exchange(ref captureRequest,-1);
-    float elevation=Get(11)>=0.5f?0.3f:0f;
+    float elevation=Get(11)>=0.5f?MasterEngine.TruePeakMargin:0f;
     float threshold=MasterEngine.Value(4,Get(4))-elevation;
     // Magia sets an explicit closed-loop loudness target. The fixed +6 dB cap
     // is only a guard against implausible corrections from an incorrect report;
     // it is not an aggressiveness preset.
-    float target=MasterEngine.Value(27,Get(27));
+    float target=MasterEngine.Value(MasterEngine.LoudnessTarget,Get(MasterEngine.LoudnessTarget));
     float requestedGain=target-loudness;
     // Example: with target -14, loudness -20, threshold -1 and peak -3, requestedGain is 6 and
     // maxPeak is -1+2+3=4, so drive is 4; the result is always clamped to -12..+6.
@@ -231,7 +231,7 @@ internal sealed partial class VstPlugin {
     engine.Configure(targets,bypass,linked,MonitorBands);
     bool stemsActive=targets[10]>=.5f;
     // Each stem reads three parameters starting at 13; stem 2, for example, uses 19 to 21.
-    if(stemsActive)for(int i=0;i<stems.Length;i++)stems[i].Configure(targets,13+i*3);
+    if(stemsActive)for(int i=0;i<stems.Length;i++)stems[i].Configure(targets,MasterEngine.StemStart+i*3);
     // Use a coherent snapshot while analysing this block; the GUI may publish a new instance next block.
     MasterMeter leftRightMeter=Meter;TonalProfile tone=Volatile.Read(ref comparisonTone);bool compare=comparingReference;
     // While Original Mode bypasses the chain, keep the reduction meter at unity
