@@ -175,11 +175,11 @@ namespace ArkMaster
                     targetGain = Math.Min(6f, amount * 0.5f * ((float)(10.0 * Math.Log10(envelope)) - threshold));
                 gain = Glide(gain, targetGain > 0f ? MasterEngine.Gain(-targetGain) : 1f, smoothing);
                 maximum = Math.Max(maximum, 1f - gain);
-                // mid is half the channel difference scaled by width - 1: it is zero at width 1,
+                // side is half the channel difference scaled by width - 1: it is zero at width 1,
                 // and otherwise is added to left and subtracted from right.
-                float mid = (left - right) * 0.5f * (width - 1f);
-                outputL += (left + mid) * gain - left;
-                outputR += (right - mid) * gain - right;
+                float side = (left - right) * 0.5f * (width - 1f);
+                outputL += (left + side) * gain - left;
+                outputR += (right - side) * gain - right;
             }
             /// <summary>
             /// Gain and meters return to idle values, while the amount and width targets are kept.

@@ -142,8 +142,8 @@ internal sealed class MasterEditor : UserControl {
       "Trate a compressão e a largura de graves, médios e agudos\nseparadamente. Comece por uma faixa e acompanhe a redução dela.\nCom compressão em 0% e largura em 100%, cada faixa é neutra.",
       395,
       207);
-    Button finalMix = AddButton("Ajustes finos", 430, 123, 203, () => PrecisionEditor.Show(this, plugin, false));
-    finalMix.Height = 29;
+    Button fineSettings = AddButton("Ajustes finos", 430, 123, 203, () => PrecisionEditor.Show(this, plugin, false));
+    fineSettings.Height = 29;
     AddHelp(
       "Ajustes finos",
       "Controle o limiar, o ataque e a recuperação do compressor,\na compressão paralela, o grave mono e a recuperação do limitador.",

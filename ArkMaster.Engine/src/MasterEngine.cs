@@ -286,9 +286,9 @@ namespace ArkMaster {
 			// Gain needed for the loudest level still ahead of the outgoing frame: a 0.891 ceiling
 			// against a 1.2 peak gives about 0.743. The gain drops at once and rises only at the
 			// release rate.
-			var pct=Math.Min(1,target/Math.Max(peaks[head],1e-8f));
+			var needed=Math.Min(1,target/Math.Max(peaks[head],1e-8f));
 			// Single stereo gain state: left and right cannot move independently.
-			limiter=Math.Min(pct,limiter+(float)((1-limiter)*limiterRelease));
+			limiter=Math.Min(needed,limiter+(float)((1-limiter)*limiterRelease));
 			outputL=left[position]*limiter;outputR=right[position]*limiter;
 			// Powers of the delayed dry frame and the limited wet frame, smoothed over 0.8 s, feed
 			// the match targets computed in Configure.
@@ -371,10 +371,10 @@ namespace ArkMaster {
 
 		internal void Push(float left,float right){
 			detector.Store(left,right);peak=Math.Max(peak,detector.Reconstruct());
-			var k=cutL.Process(shelfL.Process(left));var h=cutR.Process(shelfR.Process(right));
+			var weightedL=cutL.Process(shelfL.Process(left));var weightedR=cutR.Process(shelfR.Process(right));
 			// Energy sums both weighted channels, so a block's power is the sum of the two channel
 			// mean squares.
-			energy+=k*k+h*h;stereoL+=(double)left*left;stereoR+=(double)right*right;cross+=(double)left*right;
+			energy+=weightedL*weightedL+weightedR*weightedR;stereoL+=(double)left*left;stereoR+=(double)right*right;cross+=(double)left*right;
 			if(++samples<hop)return;TruePeak=Math.Max(TruePeak,MasterEngine.Db(peak));peak=0;
 			Correlation=(stereoL>0&&stereoR>0)?(float)(cross/Math.Sqrt(stereoL*stereoR)):0;
 			powers[position]=energy/hop;position=(position+1)%powers.Length;filled=Math.Min(powers.Length,filled+1);
@@ -457,20 +457,20 @@ namespace ArkMaster {
 		}
 
 		/// <summary>
-		/// Trapezoidal state-variable step: the variable high holds the band-pass output and band
-		/// the low-pass. The band-pass times Damping has unity gain at the center.
+		/// Trapezoidal state-variable step that returns the band-pass output; the band-pass times
+		/// Damping has unity gain at the center.
 		/// </summary>
 		private double Band(double input,ref double memory1,ref double memory2){
-			var high=(memory1+g*(input-memory2))*denominator;var band=memory2+g*high;
-			memory1=2*high-memory1;memory2=2*band-memory2;return high*Damping;
+			var bandPass=(memory1+g*(input-memory2))*denominator;var lowPass=memory2+g*bandPass;
+			memory1=2*bandPass-memory1;memory2=2*lowPass-memory2;return bandPass*Damping;
 		}
 
 		internal void Process(ref float left,ref float right){
 			// Returns early only after the amount is zero and mix has decayed, so switching off
 			// fades instead of stepping.
 			if(target==0&&mix==0)return;
-			var highL=Band(left,ref l1,ref l2);var highR=Band(right,ref r1,ref r2);
-			var isolated=Math.Max(Math.Abs(highL),Math.Abs(highR));var full=Math.Max(Math.Abs(left),Math.Abs(right));
+			var bandL=Band(left,ref l1,ref l2);var bandR=Band(right,ref r1,ref r2);
+			var isolated=Math.Max(Math.Abs(bandL),Math.Abs(bandR));var full=Math.Max(Math.Abs(left),Math.Abs(right));
 			bandEnvelope+=(isolated-bandEnvelope)*(isolated>bandEnvelope?attack:release);
 			broadband+=(full-broadband)*(full>broadband?attack:release);
 			// Sibilance must stand out in both absolute level and relative
@@ -483,7 +483,7 @@ namespace ArkMaster {
 			// Snaps mix to zero once the amount is off and mix is tiny, so the early return can
 			// take over.
 			mix+=(requested-mix)*(requested>mix?attack:release);if(target==0&&mix<1e-6)mix=0;
-			left-=(float)(highL*mix*.4988128);right-=(float)(highR*mix*.4988128);
+			left-=(float)(bandL*mix*.4988128);right-=(float)(bandR*mix*.4988128);
 		}
 	}
 }

@@ -61,10 +61,10 @@ namespace ArkMaster
             g += (goalG - g) * step;
             damping += (goalDamping - damping) * step;
             delta += (goalDelta - delta) * step;
-            double d = 1.0 / (1.0 + (g * (g + damping)));
-            double a1 = g * d;
-            left = Apply(left, d, a1, g, delta, ref leftBand, ref leftLow);
-            right = Apply(right, d, a1, g, delta, ref rightBand, ref rightLow);
+            double a1 = 1.0 / (1.0 + (g * (g + damping)));
+            double a2 = g * a1;
+            left = Apply(left, a1, a2, g, delta, ref leftBand, ref leftLow);
+            right = Apply(right, a1, a2, g, delta, ref rightBand, ref rightLow);
         }
     }
 }

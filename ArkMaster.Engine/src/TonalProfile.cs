@@ -45,7 +45,7 @@ namespace ArkMaster
 
         internal void Push(float left, float right)
         {
-            double low = 0.0, high = 0.0;
+            double previousLeft = 0.0, previousRight = 0.0;
             for (int i = 0; i < Edges.Length; i++)
             {
                 int index = i * 4;
@@ -56,11 +56,11 @@ namespace ArkMaster
                 memory[index + 3] += (memory[index + 2] - memory[index + 3]) * a;
                 // Each band is this edge's lowpass minus the previous edge's lowpass; the first
                 // edge subtracts zero.
-                double bandLeft = memory[index + 1] - low, bandRight = memory[index + 3] - high;
+                double bandLeft = memory[index + 1] - previousLeft, bandRight = memory[index + 3] - previousRight;
                 energy[i] += bandLeft * bandLeft + bandRight * bandRight;
-                low = memory[index + 1]; high = memory[index + 3];
+                previousLeft = memory[index + 1]; previousRight = memory[index + 3];
             }
-            double leftHigh = left - low, rightHigh = right - high;
+            double leftHigh = left - previousLeft, rightHigh = right - previousRight;
             // The top band is the input minus the highest lowpass.
             energy[3] += leftHigh * leftHigh + rightHigh * rightHigh;
             if (++samples >= hop) Publish();

@@ -52,8 +52,8 @@ namespace ArkMaster
                 long end = Math.Min(stream.Length, (long)reader.ReadUInt32() + 8);
                 if (reader.ReadUInt32() != Wave) throw Unsupported();
                 long position = -1, length = 0;
-                int format = 0, channels = 0, container = 0, align = 0, code = 0;
-                uint tempo = 0;
+                int format = 0, channels = 0, container = 0, align = 0, validBits = 0;
+                uint rate = 0;
                 while (stream.Position + 8 <= end)
                 {
                     token.ThrowIfCancellationRequested();
@@ -64,17 +64,17 @@ namespace ArkMaster
                     // incomplete file.
                     if (size > end - chunk) throw new InvalidDataException("O WAV está incompleto.");
                     // Only the first format chunk of at least 16 bytes is used: format tag,
-                    // channels, sample rate (into tempo), skipped byte rate, block align and
+                    // channels, sample rate, skipped byte rate, block align and
                     // container bits.
                     if (id == Format && size >= 16 && format == 0)
                     {
                         format = reader.ReadUInt16();
                         channels = reader.ReadUInt16();
-                        tempo = reader.ReadUInt32();
+                        rate = reader.ReadUInt32();
                         reader.ReadUInt32();
                         align = reader.ReadUInt16();
                         container = reader.ReadUInt16();
-                        code = container;
+                        validBits = container;
                         // In the extensible form with an extension of at least 22 bytes, the valid
                         // bits and the subformat GUID decide the real type; an unknown GUID leaves
                         // format 0, which fails validation.
@@ -85,7 +85,7 @@ namespace ArkMaster
                             Guid guid = new Guid(reader.ReadBytes(16));
                             if (valid > 0 && valid <= container)
                             {
-                                code = valid;
+                                validBits = valid;
                                 // Float is only accepted when the valid bits fill the whole
                                 // container.
                                 format = guid == Pcm ? 1 : guid == Float && valid == container ? 3 : 0;
@@ -103,23 +103,23 @@ namespace ArkMaster
                 // Requires 1 or 2 channels, 8000–384000 Hz, PCM 16/24/32 or float 32, a block
                 // align of channels times bytes per sample, and data holding at least one frame
                 // and no partial frame.
-                if ((channels != 1 && channels != 2) || tempo < 8000 || tempo > 384000 ||
+                if ((channels != 1 && channels != 2) || rate < 8000 || rate > 384000 ||
                     !((format == 1 && (container == 16 || container == 24 || container == 32)) ||
                     (format == 3 && container == 32)) || align != channels * (container / 8) ||
                     position < 0 || length < align || length % align != 0) throw Unsupported();
                 stream.Position = position;
-                MasterMeter meter = new MasterMeter((int)tempo, 1);
-                TonalProfile tone = new TonalProfile((int)tempo);
+                MasterMeter meter = new MasterMeter((int)rate, 1);
+                TonalProfile tone = new TonalProfile((int)rate);
                 LoudnessRange range = new LoudnessRange();
                 // One short-term loudness reading goes into the range every tenth of a second of
                 // frames.
-                int rangeFrames = (int)Math.Round(tempo / 10.0), rangeCount = 0;
+                int rangeFrames = (int)Math.Round(rate / 10.0), rangeCount = 0;
                 long fullScale = 0, frames = length / align;
                 double leftSum = 0.0, rightSum = 0.0;
                 float peak = 0;
                 // Full-scale limit: for 16-bit PCM it is 1 - 2^-15 = 32767/32768, the largest
                 // positive sample; float uses 1.
-                float full = format == 3 ? 1f : (float)(1.0 - Math.Pow(2.0, 1 - code));
+                float full = format == 3 ? 1f : (float)(1.0 - Math.Pow(2.0, 1 - validBits));
                 // Reads 2048 frames at a time; because the data length is a whole number of
                 // frames, every block is too, so a frame is never split.
                 byte[] chunkBuffer = new byte[2048 * align];
@@ -155,9 +155,9 @@ namespace ArkMaster
                     remaining -= count;
                 }
                 meter.FlushTruePeak();
-                // frames is at least 1 after validation; Bits receives code, the valid bit count.
-                return new WaveReference(meter, tone, range, frames / (double)tempo, (int)tempo, channels,
-                    code, format, fullScale, peak, (float)(leftSum / frames), (float)(rightSum / frames));
+                // frames is at least 1 after validation; Bits receives validBits.
+                return new WaveReference(meter, tone, range, frames / (double)rate, (int)rate, channels,
+                    validBits, format, fullScale, peak, (float)(leftSum / frames), (float)(rightSum / frames));
             }
         }
 
