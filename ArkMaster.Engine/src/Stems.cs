@@ -114,9 +114,9 @@ internal static class StemEditor
             window.FormBorderStyle=FormBorderStyle.FixedDialog;
             window.MinimizeBox=window.MaximizeBox=false;
             window.ShowInTaskbar=false;
-            window.ClientSize=new System.Drawing.Size(745,370);
+            window.ClientSize=new Size(745,370);
             window.BackColor=Color.FromArgb(22,25,30);window.ForeColor=Color.FromArgb(237,237,232);window.Font=new Font("Segoe UI",10f);
-            CheckBox enabled=new CheckBox{Text="Processar entradas de stems",Location=new System.Drawing.Point(20,18),AutoSize=true,Checked=plugin.Get(10)>=.5f};
+            CheckBox enabled=new CheckBox{Text="Processar entradas de stems",Location=new Point(20,18),AutoSize=true,Checked=plugin.Get(10)>=.5f};
             enabled.CheckedChanged+=delegate{plugin.Edit(10,enabled.Checked?1:0);};
             window.Controls.Add(enabled);
             tips.SetToolTip(enabled,"Roteie cada stem como sidechain do insert do Ark Master.\nNo Wrapper, use Connections para mapear as entradas pelo nome.\nRemova o envio direto dessas pistas ao Master para evitar duplicação.");
@@ -143,7 +143,7 @@ internal static class StemEditor
                     int index=column==3?MasterEngine.StemBalance+stem:MasterEngine.StemStart+stem*3+column;
                     int x=130+column*149;
                     // The 0..240 slider maps to the normalized parameter; 120 sends 0.5.
-                    TrackBar slider=new TrackBar{Maximum=240,TickStyle=TickStyle.None,AutoSize=false,Value=(int)Math.Round(plugin.Get(index)*240),Location=new System.Drawing.Point(x,row),Size=new System.Drawing.Size(76,27),AccessibleName=VstPlugin.StemNames[stem]+" · "+columns[column]};
+                    TrackBar slider=new TrackBar{Maximum=240,TickStyle=TickStyle.None,AutoSize=false,Value=(int)Math.Round(plugin.Get(index)*240),Location=new Point(x,row),Size=new Size(76,27),AccessibleName=VstPlugin.StemNames[stem]+" · "+columns[column]};
                     Label value=AddLabel(window,"",x+78,row,52);
                     Action update=delegate{value.Text=MasterEngine.Display(index,plugin.Get(index))+" "+MasterEngine.Unit(index);};update();
                     slider.ValueChanged+=delegate{plugin.Edit(index,slider.Value/240f);update();};
@@ -168,7 +168,7 @@ internal static class StemEditor
     }
     internal static Label AddLabel(Form window,string text,int x,int y,int width)
     {
-        Label label=new Label{Text=text,Location=new System.Drawing.Point(x,y),Size=new System.Drawing.Size(width,24)};
+        Label label=new Label{Text=text,Location=new Point(x,y),Size=new Size(width,24)};
         window.Controls.Add(label);return label;
     }
 }

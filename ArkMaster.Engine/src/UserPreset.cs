@@ -74,9 +74,9 @@ namespace ArkMaster
         }
 
         private static bool Monitoring(int index) { return index == 5 || index == 12; }
-        private static System.IO.InvalidDataException Invalid()
+        private static InvalidDataException Invalid()
         {
-            return new System.IO.InvalidDataException("O arquivo de preset está inválido ou requer outra versão do Ark Master.");
+            return new InvalidDataException("O arquivo de preset está inválido ou requer outra versão do Ark Master.");
         }
     }
 }

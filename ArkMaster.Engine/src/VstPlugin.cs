@@ -91,10 +91,10 @@ internal sealed partial class VstPlugin {
   /// These references are read with Volatile because they are not readonly and can be swapped while
   /// another thread polls them.
   /// </summary>
-  internal MasterMeter Meter{get{return System.Threading.Volatile.Read(ref meter);}}
-  internal StemChannel StemMeter(int stem){return System.Threading.Volatile.Read(ref stems[stem]);}
-  internal float BandReduction(int band){return System.Threading.Volatile.Read(ref engine).Bands.GetReduction(band);}
-  internal float BandLevel(int band){return System.Threading.Volatile.Read(ref engine).Bands.GetLevel(band);}
+  internal MasterMeter Meter{get{return Volatile.Read(ref meter);}}
+  internal StemChannel StemMeter(int stem){return Volatile.Read(ref stems[stem]);}
+  internal float BandReduction(int band){return Volatile.Read(ref engine).Bands.GetReduction(band);}
+  internal float BandLevel(int band){return Volatile.Read(ref engine).Bands.GetLevel(band);}
   /// <summary>
   /// Several reset requests made before the next block collapse into one, because Process clears
   /// the flag with Exchange.

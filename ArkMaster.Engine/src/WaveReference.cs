@@ -108,8 +108,8 @@ namespace ArkMaster
                     (format == 3 && container == 32)) || align != channels * (container / 8) ||
                     position < 0 || length < align || length % align != 0) throw Unsupported();
                 stream.Position = position;
-                MasterMeter meter = new MasterMeter((int)rate, 1);
-                TonalProfile tone = new TonalProfile((int)rate);
+                MasterMeter meter = new MasterMeter(rate, 1);
+                TonalProfile tone = new TonalProfile(rate);
                 LoudnessRange range = new LoudnessRange();
                 // One short-term loudness reading goes into the range every tenth of a second of
                 // frames.

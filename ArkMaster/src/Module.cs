@@ -14,7 +14,7 @@ internal class Module {
 	        var type = lib.GetType("ArkMaster.VstEntry", true);
 	        var entry = type.GetMethod("Open");
 	        return (IntPtr)entry.Invoke(null, new object[] { host });
-    	} catch (Exception e) {
+    	} catch (Exception) {
     		// Any failure, including a missing file, type or method, yields a null handle.
     		return IntPtr.Zero;
     	}
